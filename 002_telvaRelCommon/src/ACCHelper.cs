@@ -19,10 +19,11 @@ namespace telvaRel.Common
     /// </summary>
     public static class ACCHelper
     {
-        private const string AuthorizeUrl = "https://developer.api.autodesk.com/authentication/v2/authorize";
-        private const string TokenUrl    = "https://developer.api.autodesk.com/authentication/v2/token";
-        private const string DataApiBase    = "https://developer.api.autodesk.com/data/v1";
-        private const string ProjectApiBase = "https://developer.api.autodesk.com/project/v1";
+        private static readonly string ApiBaseUrl = ConfigurationHelper.GetValue("ACC_ApiBaseUrl", "https://developer.api.autodesk.com").TrimEnd('/');
+        private static readonly string AuthorizeUrl = ApiBaseUrl + "/authentication/v2/authorize";
+        private static readonly string TokenUrl    = ApiBaseUrl + "/authentication/v2/token";
+        private static readonly string DataApiBase    = ApiBaseUrl + "/data/v1";
+        private static readonly string ProjectApiBase = ApiBaseUrl + "/project/v1";
 
         // Publik PKCE-klient — inga hemligheter i koden.
         private const string ClientId = "YOUR_APS_CLIENT_ID";

@@ -19,7 +19,7 @@ namespace telvaRel.Common
         private const string CheckGateName = "nortaRex.LicenseCheck";
 
         private static readonly string ApiUrl =
-            "https://licensing.example/cadanplugin/license.php";
+            ConfigurationHelper.GetValue("License_ApiWebUrl", ApiWebUrl).TrimEnd('/') + "/" + ApiLicensePHP;
 
         private static bool                   _sessionChecked = false;
         private static bool                   _sessionResult  = false;

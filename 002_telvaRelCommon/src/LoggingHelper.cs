@@ -21,7 +21,7 @@ namespace telvaRel.Common
         private const string ApiCommandPHP = "plugin/commandlog.php";
         private const string ApiKey = "YOUR_API_KEY";
 
-        private static readonly string ApiUrl = "https://commandlog.example/plugin/commandlog.php";
+        private static readonly string ApiUrl = ConfigurationHelper.GetValue("CommandLog_ApiWebUrl", ApiWebUrl).TrimEnd('/') + "/" + ApiCommandPHP;
         private static int _flushedThisSession = 0;
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
