@@ -27,6 +27,64 @@ namespace ixriZo
 {
     public class myCommands
     {
+        /// <summary>
+        /// Tells whether the plugin is licensed, with the licence helper's status message. It runs
+        /// while unlicensed too, so it does not go through BeginCommand.
+        /// </summary>
+        [CommandMethod("CHECKLICENSE")]
+        public void CheckLicense()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null)
+                return;
+
+            doc.Editor.WriteMessage(PluginExtension.IsPluginLicensed
+                ? "\nixriZo: the plugin is licensed."
+                : "\nixriZo: the plugin is not licensed.");
+            if (!string.IsNullOrEmpty(telvaRel.Common.LicenseHelper.StatusMessage))
+                doc.Editor.WriteMessage("\n" + telvaRel.Common.LicenseHelper.StatusMessage);
+        }
+
+        /// <summary>
+        /// Evaluates a formula against one object and a row typed as Name=Value answers, which end
+        /// at an empty answer.
+        /// </summary>
+        [CommandMethod("CALCVALUE")]
+        public void CalcValue()
+        {
+            Editor ed;
+            if (!PluginExtension.BeginCommand("CALCVALUE", out ed)) return;
+
+            PromptEntityResult entRes = ed.GetEntity("\nSelect object: ");
+            if (entRes.Status != PromptStatus.OK) return;
+            PromptResult exprRes = ed.GetString(new PromptStringOptions("\nFormula: ") { AllowSpaces = true });
+            if (exprRes.Status != PromptStatus.OK) return;
+
+            var rowData = new Dictionary<string, string>();
+            PromptResult rowRes;
+            while ((rowRes = ed.GetString(new PromptStringOptions("\nRow value (Name=Value, Enter to finish): ") { AllowSpaces = true })).Status == PromptStatus.OK
+                   && rowRes.StringResult.Length > 0)
+            {
+                var pair = rowRes.StringResult.Split('=', 2);
+                rowData[pair[0].Trim()] = pair.Length > 1 ? pair[1].Trim() : "";
+            }
+
+            Database db = HostApplicationServices.WorkingDatabase;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var ent = (Entity)tr.GetObject(entRes.ObjectId, OpenMode.ForRead);
+                try
+                {
+                    ed.WriteMessage("\nResult: " + ResolveCalcValue(exprRes.StringResult, rowData, ent));
+                }
+                catch (InvalidOperationException ex)
+                {
+                    ed.WriteMessage("\n" + ex.Message);
+                }
+                tr.Commit();
+            }
+        }
+
         private static string ResolveCalcValue(string calcExpr, Dictionary<string, string> rowData, Entity ent)
         {
             // Object tokens are replaced first. A token the entity cannot supply stays in the text
@@ -153,8 +211,6 @@ namespace ixriZo
                 case "perimeter":
                     if (ent is Region regionP)
                         return regionP.Perimeter.ToString("F2", CultureInfo.InvariantCulture);
-                    if (ent is Hatch hatchP)
-                        return hatchP.Area.ToString("F2", CultureInfo.InvariantCulture);
                     return null;
 
                 // These two return text rather than a number, and the text is inserted into the
