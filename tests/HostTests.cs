@@ -12,4 +12,33 @@ public class HostTests
         Assert.Contains("[telvaRel] No server connection — offline mode (10 days remaining of grace period).", output);
         Assert.Contains("ixriZo terminated successfully.", output);
     }
+
+    [Fact]
+    public void GateAllowsAndTracksACommandWhileLicensed()
+    {
+        var host = new HostRun();
+        var output = host.Run("CHECKLICENSE", "CALCVALUE", "12", "[object:length] * 2", "");
+
+        Assert.Contains("ixriZo: the plugin is licensed.", output);
+        Assert.Contains("Result: 10.00", output);
+        Assert.Contains("\"CALCVALUE\": 1", File.ReadAllText(Path.Combine(host.AppFolder, "DailyCommandLog.json")));
+    }
+
+    [Fact]
+    public void GateRefusesCommandsOnceTheGracePeriodHasExpired()
+    {
+        var host = new HostRun();
+        File.WriteAllText(Path.Combine(host.AppFolder, "grace.json"),
+            $"{{\"LastSuccessfulCheck\":\"{DateTime.UtcNow.AddDays(-11):o}\",\"LastCheckDate\":\"2000-01-01\"}}");
+
+        var output = host.Run("CALCVALUE", "CHECKLICENSE");
+
+        Assert.Contains("ixriZo License Error!", output);
+        Assert.Contains("ixriZo: LICENSE VALIDATION FAILED", output);
+        Assert.Contains("ixriZo: CALCVALUE is disabled - the plugin license could not be validated.\nRun CHECKLICENSE for details.", output);
+        Assert.DoesNotContain("Select object:", output);
+        Assert.Contains("ixriZo: the plugin is not licensed.\n[telvaRel] No server connection and the 10-day offline grace period has expired.", output);
+        Assert.DoesNotContain("ixriZo terminated successfully.", output);
+        Assert.False(File.Exists(Path.Combine(host.AppFolder, "DailyCommandLog.json")));
+    }
 }
