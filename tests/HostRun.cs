@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 
 /// <summary>
 /// Runs the host example as a child process, with the ixriZo plug-in loaded and a per-user folder
@@ -36,5 +38,16 @@ internal sealed class HostRun
         process.StandardInput.Close();
         if (!process.WaitForExit(60000)) process.Kill();
         return output.Result;
+    }
+
+    /// <summary>Starts a server stand-in in this process on a free port of 127.0.0.1; returns its address.</summary>
+    public static string Serve(Action<HttpListenerContext> handle)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Servers.Program.Start(port, handle);
+        return "http://127.0.0.1:" + port;
     }
 }
