@@ -12,6 +12,9 @@ internal sealed class HostRun
 
     public string AppFolder => Path.Combine(UserFolder, "nortaRex");
 
+    /// <summary>Further assemblies for the host to load after ixriZo.dll (this one, for the tests' own commands).</summary>
+    public string MoreAssemblies { get; init; } = "";
+
     /// <summary>With no licence server given, the licence check goes to a closed port on this machine.</summary>
     public HostRun(string settingsJson = "{ \"License_ApiWebUrl\": \"http://127.0.0.1:9\", \"CommandLog_ApiWebUrl\": \"http://127.0.0.1:9\" }")
     {
@@ -23,7 +26,7 @@ internal sealed class HostRun
     public string Run(params string[] lines)
     {
         var bin = AppDomain.CurrentDomain.BaseDirectory;
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "HostExample.exe")}\" ixriZo.dll")
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "HostExample.exe")}\" ixriZo.dll {MoreAssemblies}")
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
