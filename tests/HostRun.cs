@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 
 /// <summary>
 /// Runs the host example as a child process, with the ixriZo plug-in loaded and a per-user folder
@@ -9,6 +11,9 @@ internal sealed class HostRun
     public string UserFolder { get; } = Path.Combine(Path.GetTempPath(), "ixrizo-" + Guid.NewGuid().ToString("N"));
 
     public string AppFolder => Path.Combine(UserFolder, "nortaRex");
+
+    /// <summary>Further assemblies for the host to load after ixriZo.dll (this one, for the tests' own commands).</summary>
+    public string MoreAssemblies { get; init; } = "";
 
     /// <summary>With no licence server given, the licence check goes to a closed port on this machine.</summary>
     public HostRun(string settingsJson = "{ \"License_ApiWebUrl\": \"http://127.0.0.1:9\", \"CommandLog_ApiWebUrl\": \"http://127.0.0.1:9\" }")
@@ -21,7 +26,7 @@ internal sealed class HostRun
     public string Run(params string[] lines)
     {
         var bin = AppDomain.CurrentDomain.BaseDirectory;
-        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "HostExample.exe")}\" ixriZo.dll")
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "HostExample.exe")}\" ixriZo.dll {MoreAssemblies}")
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
@@ -36,5 +41,16 @@ internal sealed class HostRun
         process.StandardInput.Close();
         if (!process.WaitForExit(60000)) process.Kill();
         return output.Result;
+    }
+
+    /// <summary>Starts a server stand-in in this process on a free port of 127.0.0.1; returns its address.</summary>
+    public static string Serve(Action<HttpListenerContext> handle)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Servers.Program.Start(port, handle);
+        return "http://127.0.0.1:" + port;
     }
 }
