@@ -9,10 +9,6 @@ public class LicenceTests
     private static readonly string Settings =
         $"{{ \"License_ApiWebUrl\": \"{LicenceServer}\", \"CommandLog_ApiWebUrl\": \"http://127.0.0.1:9\" }}";
 
-    private static void WriteGrace(HostRun run, DateTime lastSuccessfulCheck, string lastCheckDate) =>
-        File.WriteAllText(Path.Combine(run.AppFolder, "grace.json"),
-            $"{{ \"LastSuccessfulCheck\": \"{lastSuccessfulCheck:o}\", \"LastCheckDate\": \"{lastCheckDate}\" }}");
-
     [Fact]
     public void TheStandInsRefusalShowsTheBannerAndItsMessageAndRefusesCommands()
     {
@@ -26,18 +22,14 @@ public class LicenceTests
     }
 
     [Fact]
-    public void AnExpiredGraceFileIsRefusedAndACheckRecordedTodayIsAllowedWithoutTheServer()
+    public void ACheckRecordedTodayIsAllowedWithoutTheServer()
     {
-        var expired = new HostRun();
-        WriteGrace(expired, DateTime.UtcNow.AddDays(-11), "2000-01-01");
-        var output = expired.Run("CHECKLICENSE");
-        Assert.Contains("\nixriZo: LICENSE VALIDATION FAILED", output);
-        Assert.Contains("\nixriZo: the plugin is not licensed.\n[telvaRel] No server connection and the 10-day offline grace period has expired.", output);
-
-        // The refusing stand-in is not asked again on a day whose check is recorded.
+        // The refusing stand-in is not asked again on a day whose check is recorded. An expired
+        // grace period is refused: HostTests.GateRefusesCommandsOnceTheGracePeriodHasExpired.
         var checkedToday = new HostRun(Settings);
-        WriteGrace(checkedToday, DateTime.UtcNow.AddDays(-11), DateTime.Now.ToString("yyyy-MM-dd"));
-        output = checkedToday.Run("CHECKLICENSE");
+        File.WriteAllText(Path.Combine(checkedToday.AppFolder, "grace.json"),
+            $"{{ \"LastSuccessfulCheck\": \"{DateTime.UtcNow.AddDays(-11):o}\", \"LastCheckDate\": \"{DateTime.Now:yyyy-MM-dd}\" }}");
+        var output = checkedToday.Run("CHECKLICENSE");
         Assert.Contains("\nixriZo loaded successfully.", output);
         Assert.Contains("\nixriZo: the plugin is licensed.", output);
         Assert.DoesNotContain(Licence.Message, output);
