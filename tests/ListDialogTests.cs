@@ -2,6 +2,7 @@ using System.Windows.Forms;
 using telvaRel.Common;
 using Xunit;
 
+[Collection("Desktop")]
 public class ListDialogTests
 {
     /// <summary>Runs on the dialog's own message loop: finds the open form and hands it to act.</summary>
