@@ -1,30 +1,6 @@
 using System.Text.Json;
-using Autodesk.AutoCAD.Runtime;
 using telvaRel.Common;
 using Xunit;
-
-/// <summary>
-/// The ACC calls have no command of the host example's: these run them when the host also loads
-/// this assembly, each printing what comes back.
-/// </summary>
-public class AccCommands
-{
-    [CommandMethod("ACCMETA")]
-    public void Metadata()
-    {
-        Console.Write("\nFile path: ");
-        var m = ACCHelper.GetFileMetadataByPath(Console.ReadLine()!);
-        if (m != null)
-            Console.Write($"\n{m.DisplayName} | {m.FileSize} bytes | {m.LastModified?.ToUniversalTime():o} | {m.VersionId} | {m.FolderPath} | {m.HubId} | {m.ProjectId} | {m.CreatedBy}");
-    }
-
-    [CommandMethod("ACCNAMES")]
-    public void Names() => Console.Write(
-        $"\nHubs: {string.Join(", ", ACCHelper.GetHubNames())}\nProjects: {string.Join(", ", ACCHelper.GetProjectNames())}\n{ACCHelper.GetRawHubsJson()}");
-
-    [CommandMethod("ACCCLEAR")]
-    public void Clear() => ACCHelper.ClearCachedToken();
-}
 
 /// <summary>
 /// ACCHelper against the Autodesk Platform Services stand-in serving a folder tree, each run with a
@@ -59,7 +35,7 @@ public class AccTests
             ACC_ApiBaseUrl = Aps,
             ACC_WorkspacePath = workspace,
             ACC_HubId = hubId,
-        })) { MoreAssemblies = "Suite.Tests.dll" };
+        }));
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var redirect = http.GetAsync(Aps + "/authentication/v2/authorize?redirect_uri=http%3A%2F%2Flocalhost%3A8080%2Fcallback&state=s").Result.Headers.Location;
         var code = redirect.Query.Split('&')[0].Substring("?code=".Length);
