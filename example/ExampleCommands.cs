@@ -149,6 +149,15 @@ namespace HostExample
             }
         }
 
+        /// <summary>The licence state of this session.</summary>
+        [CommandMethod("LICENSEINFO")]
+        public void LicenseInfo()
+        {
+            if (!PluginExtension.BeginCommand("LICENSEINFO", out Editor ed)) return;
+            ed.WriteMessage($"\nLicensed now: {LicenseHelper.IsLicensedNow()}\nRunning on grace: {LicenseHelper.IsRunningOnGrace}");
+            ed.WriteMessage($"\nStatus: {LicenseHelper.StatusMessage}\nDomain: {LicenseHelper.GetCurrentDomainName()}");
+        }
+
         /// <summary>The latest version the licence server named, against the loaded plug-in's version.</summary>
         [CommandMethod("VERSIONNOTICE")]
         public void VersionNotice()

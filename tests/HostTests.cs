@@ -1,8 +1,25 @@
 using Xunit;
 
 /// <summary>The plug-in as the host example loads it, one child process a test.</summary>
+[Collection("Desktop")]
 public class HostTests
 {
+    [Fact]
+    public void GateRefusesWhenNoDocumentIsOpen()
+    {
+        var active = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = null;
+        try
+        {
+            Assert.False(ixriZo.PluginExtension.BeginCommand("CALCVALUE", out var ed));
+            Assert.Null(ed);
+        }
+        finally
+        {
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = active;
+        }
+    }
+
     [Fact]
     public void LoadShowsTheGraceStatusWhenNoLicenceServerAnswers()
     {
@@ -17,11 +34,15 @@ public class HostTests
     public void GateAllowsAndTracksACommandWhileLicensed()
     {
         var host = new HostRun();
-        var output = host.Run("CHECKLICENSE", "CALCVALUE", "12", "[object:length] * 2", "");
+        var output = host.Run("CHECKLICENSE", "LICENSEINFO", "CALCVALUE", "12", "[object:length] * 2", "");
 
         Assert.Contains("ixriZo: the plugin is licensed.", output);
+        Assert.Contains("Licensed now: True\nRunning on grace: True\nStatus: [telvaRel] No server connection", output);
         Assert.Contains("Result: 10.00", output);
-        Assert.Contains("\"CALCVALUE\": 1", File.ReadAllText(Path.Combine(host.AppFolder, "DailyCommandLog.json")));
+        var counts = File.ReadAllText(Path.Combine(host.AppFolder, "DailyCommandLog.json"));
+        Assert.Contains("\"CALCVALUE\": 1", counts);
+        Assert.Contains("\"LICENSEINFO\": 1", counts);
+        Assert.DoesNotContain("CHECKLICENSE", counts);
     }
 
     [Fact]
