@@ -21,23 +21,24 @@ namespace Autodesk.Civil.DatabaseServices
         public double SurfaceArea3D { get; }
     }
 
-    public class TinSurface : Surface, ITerrainSurface
+    // Both surface kinds hold the two areas they are given.
+    public abstract class TerrainSurface : Surface, ITerrainSurface
     {
         private readonly TerrainSurfaceProperties _properties;
 
-        public TinSurface(double surfaceArea2D, double surfaceArea3D) =>
+        protected TerrainSurface(double surfaceArea2D, double surfaceArea3D) =>
             _properties = new TerrainSurfaceProperties(surfaceArea2D, surfaceArea3D);
 
         public TerrainSurfaceProperties GetTerrainProperties() => _properties;
     }
 
-    public class GridSurface : Surface, ITerrainSurface
+    public class TinSurface : TerrainSurface
     {
-        private readonly TerrainSurfaceProperties _properties;
+        public TinSurface(double surfaceArea2D, double surfaceArea3D) : base(surfaceArea2D, surfaceArea3D) { }
+    }
 
-        public GridSurface(double surfaceArea2D, double surfaceArea3D) =>
-            _properties = new TerrainSurfaceProperties(surfaceArea2D, surfaceArea3D);
-
-        public TerrainSurfaceProperties GetTerrainProperties() => _properties;
+    public class GridSurface : TerrainSurface
+    {
+        public GridSurface(double surfaceArea2D, double surfaceArea3D) : base(surfaceArea2D, surfaceArea3D) { }
     }
 }
