@@ -14,7 +14,14 @@ public class ScriptDialogTests : IDisposable
     private readonly List<string> _messages = new();
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "scripts-" + Guid.NewGuid().ToString("N"));
 
-    public ScriptDialogTests() => Directory.CreateDirectory(_folder);
+    public ScriptDialogTests()
+    {
+        Directory.CreateDirectory(_folder);
+        // Mono's file dialogs open in the folder they last used, kept in ~/.mono/mwf_config; one
+        // that is gone leaves them on a Desktop folder that this machine may not have.
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!
+            .Invoke(null, new object[] { "FileDialog", "LastFolder", _folder });
+    }
 
     public void Dispose() => Directory.Delete(_folder, true);
 
