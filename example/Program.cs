@@ -1,6 +1,6 @@
 /*
  * Host example: does AutoCAD's part for the plug-in and no more. It opens a drawing (the sample
- * drawing built in code, saved under the path given on the command line), loads the plug-in
+ * drawing built in code, named by the path or OneDrive URL given on the command line), loads the plug-in
  * assemblies named on the command line as NETLOAD does (each IExtensionApplication is created and
  * initialised), then reads typed commands from standard input and runs the matching
  * [CommandMethod], the following lines answering its prompts, until end of input or QUIT. At the
@@ -23,7 +23,7 @@ namespace HostExample
 
             string drawingPath = args.FirstOrDefault(a => !a.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                                  ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "sample.dwg");
-            var db = SampleDrawing.Create(Path.GetFullPath(drawingPath));
+            var db = SampleDrawing.Create(drawingPath.Contains("://") ? drawingPath : Path.GetFullPath(drawingPath));
             Application.DocumentManager.MdiActiveDocument = new Document(db);
             Console.WriteLine($"Drawing {db.Filename}");
             foreach (var (handle, type) in SampleDrawing.List(db))
