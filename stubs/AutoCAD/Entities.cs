@@ -193,13 +193,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // Each face is a vertex count followed by that many indices into Vertices.
         public Int32Collection FaceArray { get; private set; } = new();
-        public int SmoothLevel { get; private set; }
 
         public void SetSubDMesh(Point3dCollection vertexArray, Int32Collection indexArray, int smoothLevel)
         {
             Vertices = vertexArray;
             FaceArray = indexArray;
-            SmoothLevel = smoothLevel;
         }
 
         public Point3d GetVertexAt(int index) => Vertices[index];

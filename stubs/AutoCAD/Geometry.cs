@@ -15,8 +15,6 @@ namespace Autodesk.AutoCAD.Geometry
             Z = z;
         }
 
-        public static Point3d Origin => new Point3d(0, 0, 0);
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -25,8 +23,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double DistanceTo(Point3d other) => (this - other).Length;
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
@@ -58,23 +54,12 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d CrossProduct(Vector3d v) =>
             new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
 
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(v.X * s, v.Y * s, v.Z * s);
-        public static Vector3d operator *(double s, Vector3d v) => v * s;
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
-    public class Point3dCollection : List<Point3d>
-    {
-        public Point3dCollection() { }
-        public Point3dCollection(Point3d[] points) : base(points) { }
-    }
+    public class Point3dCollection : List<Point3d> { }
 
-    public class Int32Collection : List<int>
-    {
-        public Int32Collection() { }
-        public Int32Collection(int[] values) : base(values) { }
-    }
+    public class Int32Collection : List<int> { }
 }
