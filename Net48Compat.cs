@@ -1,4 +1,4 @@
-// Members that net48 lacks and the suite's code calls (DESIGN.md, build decisions). Shared by
+// Members that net48 lacks and the suite's code, written in current C#, calls. Shared by
 // every project through Directory.Build.props; PolySharp supplies Index, Range and IsExternalInit.
 using System.Net.Sockets;
 

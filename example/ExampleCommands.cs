@@ -1,6 +1,6 @@
 /*
  * Example commands: each calls the library the way a plug-in command would, through the plug-in's
- * command gate first, and prints what comes back. Prompts are answered on the host's command line;
+ * command gate first (VERSIONNOTICE, like CHECKLICENSE, without it), and prints what comes back. Prompts are answered on the host's command line;
  * the dialogs open as they would in AutoCAD.
  */
 using System.Windows.Forms;
@@ -158,11 +158,16 @@ namespace HostExample
             ed.WriteMessage($"\nStatus: {LicenseHelper.StatusMessage}\nDomain: {LicenseHelper.GetCurrentDomainName()}");
         }
 
-        /// <summary>The latest version the licence server named, against the loaded plug-in's version.</summary>
+        /// <summary>
+        /// The latest version the licence server named, against the loaded plug-in's version. Like
+        /// CHECKLICENSE it runs while unlicensed: it does not go through the command gate.
+        /// </summary>
         [CommandMethod("VERSIONNOTICE")]
         public void VersionNotice()
         {
-            if (!PluginExtension.BeginCommand("VERSIONNOTICE", out Editor ed)) return;
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            Editor ed = doc.Editor;
             string loaded = typeof(PluginExtension).Assembly.GetName().Version.ToString();
             ed.WriteMessage($"\nLatest version: {LicenseHelper.LatestVersion ?? "(unknown)"}");
             ed.WriteMessage($"\nUpgrade available for {loaded}: {LicenseHelper.IsUpgradeAvailable(loaded, out string latest)}");

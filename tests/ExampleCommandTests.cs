@@ -14,17 +14,18 @@ public class ExampleCommandTests
     }
 
     [Fact]
-    public void VersionNoticeComparesWithoutTheSuffixAndIsClaimedOncePerVersion()
+    public void VersionNoticeComparesWithoutTheSuffixAndIsClaimedOncePerVersionWhileUnlicensed()
     {
+        // grace.json holds the server version only: the load is refused, the command still answers.
         string Run(string serverVersion)
         {
             var run = new HostRun();
-            File.WriteAllText(Path.Combine(run.AppFolder, "grace.json"),
-                $"{{ \"LastSuccessfulCheck\": \"{DateTime.UtcNow:o}\", \"LastCheckDate\": \"{DateTime.Now:yyyy-MM-dd}\", \"ServerVersion\": \"{serverVersion}\" }}");
+            File.WriteAllText(Path.Combine(run.AppFolder, "grace.json"), $"{{ \"ServerVersion\": \"{serverVersion}\" }}");
             return run.Run("VERSIONNOTICE", "VERSIONNOTICE");
         }
 
         var newer = Run("1.11.2.2-beta");
+        Assert.Contains("ixriZo: LICENSE VALIDATION FAILED", newer);
         Assert.Contains("Latest version: 1.11.2.2-beta\nUpgrade available for 1.0.0.0: True\nUpgrade dialog claimed: True\nDisplay version: 1.11.2.2", newer);
         Assert.Contains("Upgrade dialog claimed: False", newer);
 

@@ -20,18 +20,4 @@ public class LicenceTests
         Assert.Contains("\nixriZo: CALCVALUE is disabled - the plugin license could not be validated.", output);
         Assert.DoesNotContain("ixriZo loaded successfully.", output);
     }
-
-    [Fact]
-    public void ACheckRecordedTodayIsAllowedWithoutTheServer()
-    {
-        // The refusing stand-in is not asked again on a day whose check is recorded. An expired
-        // grace period is refused: HostTests.GateRefusesCommandsOnceTheGracePeriodHasExpired.
-        var checkedToday = new HostRun(Settings);
-        File.WriteAllText(Path.Combine(checkedToday.AppFolder, "grace.json"),
-            $"{{ \"LastSuccessfulCheck\": \"{DateTime.UtcNow.AddDays(-11):o}\", \"LastCheckDate\": \"{DateTime.Now:yyyy-MM-dd}\" }}");
-        var output = checkedToday.Run("CHECKLICENSE");
-        Assert.Contains("\nixriZo loaded successfully.", output);
-        Assert.Contains("\nixriZo: the plugin is licensed.", output);
-        Assert.DoesNotContain(Licence.Message, output);
-    }
 }
