@@ -1,7 +1,7 @@
 /*
  * Example commands: each calls the library the way a plug-in command would, through the plug-in's
- * command gate first (VERSIONNOTICE, like CHECKLICENSE, without it), and prints what comes back. Prompts are answered on the host's command line;
- * the dialogs open as they would in AutoCAD.
+ * command gate first (VERSIONNOTICE, like CHECKLICENSE, without it), and prints what comes back.
+ * Prompts are answered on the host's command line; the dialogs open as they would in AutoCAD.
  */
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
