@@ -30,7 +30,7 @@ public class CalculationTests
         string[] none = Array.Empty<string>();
         var results = Calc(
             ("Solid3d", "[object:volume] * 10000", none),
-            ("Hatch", "[object:area]", none),
+            ("Hatch", "[object:area] + [object:perimeter]", none),
             ("Region", "[object: AREA ] + [object:perimeter]", none),
             ("Face", "[object:area]", none),
             ("Face2", "[object:area]", none),
@@ -44,7 +44,7 @@ public class CalculationTests
             ("Solid3d", "[object:handle]", none));
 
         Assert.Equal("78540.00", results[0]);
-        Assert.Equal("6.25", results[1]);
+        Assert.Equal("23.35", results[1]);
         Assert.Equal("27.50", results[2]);
         Assert.Equal(new[] { "4.00", "3.00", "6.00" }, results.Skip(3).Take(3));
         Assert.Equal("2012.50", results[6]);
@@ -60,13 +60,11 @@ public class CalculationTests
         var results = Calc(
             ("GridSurface", "[object:area]", none),
             ("GridSurface", "[object:area3d]", none),
-            ("Hatch", "[object:perimeter]", none),
             ("Line", "[object:colour] + 1", none));
 
         Assert.Equal("[object:area] is not supported for Grid surfaces.", results[0]);
         Assert.Equal("[object:area3d] is not supported for Grid surfaces.", results[1]);
-        Assert.StartsWith("arithmetic error in '[object:perimeter]' (resolved: '[object:perimeter]')", results[2]);
-        Assert.StartsWith("arithmetic error in '[object:colour] + 1' (resolved: '[object:colour] + 1')", results[3]);
+        Assert.StartsWith("arithmetic error in '[object:colour] + 1' (resolved: '[object:colour] + 1')", results[2]);
     }
 
     [Fact]

@@ -211,6 +211,8 @@ namespace ixriZo
                 case "perimeter":
                     if (ent is Region regionP)
                         return regionP.Perimeter.ToString("F2", CultureInfo.InvariantCulture);
+                    if (ent is Hatch hatchP)
+                        return HatchPerimeter(hatchP).ToString("F2", CultureInfo.InvariantCulture);
                     return null;
 
                 // These two return text rather than a number, and the text is inserted into the
@@ -271,6 +273,36 @@ namespace ixriZo
                 i += n;
             }
             return totalArea;
+        }
+
+        /// <summary>
+        /// The sum of the boundary loops' lengths. A polyline loop closes back to its first vertex;
+        /// a segment with bulge b is an arc of angle 4·atan(b), of length chord·angle / (2·sin(angle/2)).
+        /// Any other loop is the sum of its curves' lengths.
+        /// </summary>
+        private static double HatchPerimeter(Hatch hatch)
+        {
+            double perimeter = 0;
+            for (int i = 0; i < hatch.NumberOfLoops; i++)
+            {
+                HatchLoop loop = hatch.GetLoopAt(i);
+                if (loop.IsPolyline)
+                {
+                    BulgeVertexCollection vertices = loop.Polyline;
+                    for (int k = 0; k < vertices.Count; k++)
+                    {
+                        double chord = vertices[k].Vertex.GetDistanceTo(vertices[(k + 1) % vertices.Count].Vertex);
+                        double angle = 4 * Math.Atan(vertices[k].Bulge);
+                        perimeter += angle == 0 ? chord : chord * angle / (2 * Math.Sin(angle / 2));
+                    }
+                }
+                else
+                {
+                    foreach (Curve2d curve in loop.Curves)
+                        perimeter += curve.GetLength(curve.GetInterval().LowerBound, curve.GetInterval().UpperBound);
+                }
+            }
+            return perimeter;
         }
 
         /// <summary>

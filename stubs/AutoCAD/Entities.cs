@@ -174,7 +174,38 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Hatch : Entity
     {
         public double Area { get; set; }
+
+        // The boundary loops, outer and islands.
+        public List<HatchLoop> Loops { get; set; } = new();
+        public int NumberOfLoops => Loops.Count;
+
+        public HatchLoop GetLoopAt(int loopIndex) => Loops[loopIndex];
     }
+
+    // A boundary loop: either bulged vertices (a polyline loop) or curves.
+    public class HatchLoop
+    {
+        public HatchLoop(BulgeVertexCollection polyline) => Polyline = polyline;
+        public HatchLoop(Curve2dCollection curves) => Curves = curves;
+
+        public bool IsPolyline => Polyline != null;
+        public BulgeVertexCollection? Polyline { get; }
+        public Curve2dCollection? Curves { get; }
+    }
+
+    public class BulgeVertex
+    {
+        public BulgeVertex(Point2d vertex, double bulge)
+        {
+            Vertex = vertex;
+            Bulge = bulge;
+        }
+
+        public Point2d Vertex { get; }
+        public double Bulge { get; }
+    }
+
+    public class BulgeVertexCollection : List<BulgeVertex> { }
 
     // A three-sided face repeats its third vertex as the fourth.
     public class Face : Entity

@@ -59,6 +59,57 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0},{1},{2})", X, Y, Z);
     }
 
+    public readonly struct Point2d
+    {
+        public Point2d(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+
+        public double X { get; }
+        public double Y { get; }
+
+        public double GetDistanceTo(Point2d point) => Math.Sqrt((X - point.X) * (X - point.X) + (Y - point.Y) * (Y - point.Y));
+    }
+
+    public readonly struct Interval
+    {
+        public Interval(double lowerBound, double upperBound)
+        {
+            LowerBound = lowerBound;
+            UpperBound = upperBound;
+        }
+
+        public double LowerBound { get; }
+        public double UpperBound { get; }
+    }
+
+    public abstract class Curve2d
+    {
+        public abstract Interval GetInterval();
+        public abstract double GetLength(double fromParameter, double toParameter);
+    }
+
+    // Parameter 0 at the start point, 1 at the end point.
+    public class LineSegment2d : Curve2d
+    {
+        public LineSegment2d(Point2d startPoint, Point2d endPoint)
+        {
+            StartPoint = startPoint;
+            EndPoint = endPoint;
+        }
+
+        public Point2d StartPoint { get; }
+        public Point2d EndPoint { get; }
+
+        public override Interval GetInterval() => new Interval(0, 1);
+        public override double GetLength(double fromParameter, double toParameter) =>
+            StartPoint.GetDistanceTo(EndPoint) * Math.Abs(toParameter - fromParameter);
+    }
+
+    public class Curve2dCollection : List<Curve2d> { }
+
     public class Point3dCollection : List<Point3d> { }
 
     public class Int32Collection : List<int> { }
