@@ -1,4 +1,5 @@
 using Servers;
+using telvaRel.Common;
 using Xunit;
 
 /// <summary>The daily usage log: flushed at load (only when licensed; here on offline grace) and parked by Track.</summary>
@@ -25,6 +26,29 @@ public class UsageLogTests
         Assert.Contains("\"date\":\"2024-03-01\",\"counts\":{\"CALCVALUE\":3}", lines[1]);
         Assert.False(File.Exists(Path.Combine(run.AppFolder, "DailyCommandLog.2024-02-28.pending.json")));
         Assert.Contains("\"Counts\": {}", Read(run, "DailyCommandLog.json"));
+    }
+
+    [Fact]
+    public async Task ACommandTrackedWhileAPreviousDaysCountsAreSentIsKeptAndNotSentAgain()
+    {
+        // In this process: AutoCAD takes a typed command while the load's flush waits for the server.
+        var arrived = Path.GetTempFileName();
+        var (received, release) = (new ManualResetEventSlim(), new ManualResetEventSlim());
+        var log = new CommandLog(arrived);
+        var run = new HostRun($"{{ \"CommandLog_ApiWebUrl\": \"{HostRun.Serve(c => { received.Set(); release.Wait(10000); log.Handle(c); })}\" }}");
+        WriteCounts(run, "DailyCommandLog.json", "2024-03-01", "CALCVALUE", 3);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", run.UserFolder);
+        var logger = new LoggingHelper();
+
+        var flush = logger.FlushIfNewDayAsync("user", "domain");
+        Assert.True(received.Wait(10000));
+        logger.Track("CALCVALUE");
+        release.Set();
+        await flush;
+
+        Assert.Contains("\"date\":\"2024-03-01\",\"counts\":{\"CALCVALUE\":3}", Assert.Single(File.ReadAllLines(arrived)));
+        Assert.False(File.Exists(Path.Combine(run.AppFolder, "DailyCommandLog.2024-03-01.pending.json")));
+        Assert.Contains("\"CALCVALUE\": 1", Read(run, "DailyCommandLog.json"));
     }
 
     [Fact]

@@ -42,9 +42,9 @@ namespace telvaRel.Common
             lock (_lock)
             {
                 var log = Load();
-                if (log.Counts.Count > 0 && log.Date != Today())
+                if (log.Date != Today())
                 {
-                    ParkPending(log);
+                    if (log.Counts.Count > 0) ParkPending(log);
                     log = new DailyLog();
                 }
                 if (!log.Counts.ContainsKey(command)) log.Counts[command] = 0;
@@ -86,7 +86,9 @@ namespace telvaRel.Common
             {
                 lock (_lock)
                 {
-                    Save(new DailyLog());
+                    // A command tracked during the send has parked the sent counts and begun today's.
+                    if (Load().Date == log.Date) Save(new DailyLog());
+                    else TryDelete(Path.Combine(Path.GetDirectoryName(_logPath), "DailyCommandLog." + log.Date + ".pending.json"));
                 }
             }
         }
