@@ -23,14 +23,14 @@ namespace telvaRel.Common
                 if (properties.ContainsKey("Hyperlink Base")) sib.HyperlinkBase = properties["Hyperlink Base"];
 
                 // Get the custom property table
-                var customPropertyTable = (IDictionary<string, string>)(object)sib.CustomPropertyTable;
+                System.Collections.IDictionary customPropertyTable = sib.CustomPropertyTable;
 
                 // Add custom properties
                 foreach (var prop in properties)
                 {
                     if (!IsStandardProperty(prop.Key))
                     {
-                        if (customPropertyTable.ContainsKey(prop.Key))
+                        if (customPropertyTable.Contains(prop.Key))
                             customPropertyTable[prop.Key] = prop.Value;
                         else
                             customPropertyTable.Add(prop.Key, prop.Value);

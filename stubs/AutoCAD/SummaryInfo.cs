@@ -1,5 +1,6 @@
 // Stand-in for the AutoCAD .NET API (Autodesk.AutoCAD.DatabaseServices): drawing properties,
 // written only for what this suite calls.
+using System.Collections;
 using System.Collections.ObjectModel;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -16,7 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Comments = builder.Comments;
             HyperlinkBase = builder.HyperlinkBase;
             CustomPropertyTable = new ReadOnlyDictionary<string, string>(
-                new Dictionary<string, string>(builder.CustomPropertyTable));
+                builder.CustomPropertyTable.Cast<DictionaryEntry>().ToDictionary(e => (string)e.Key, e => (string)e.Value!));
         }
 
         public string Title { get; }
@@ -50,7 +51,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Keywords { get; set; } = "";
         public string Comments { get; set; } = "";
         public string HyperlinkBase { get; set; } = "";
-        public IDictionary<string, string> CustomPropertyTable { get; } = new Dictionary<string, string>();
+        // Not generic: a table of string keys and values.
+        public IDictionary CustomPropertyTable { get; } = new Hashtable();
 
         public DatabaseSummaryInfo ToDatabaseSummaryInfo() => new DatabaseSummaryInfo(this);
     }
