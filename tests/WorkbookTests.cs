@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using OfficeDocProps.Shared;
 using telvaRel.Common;
 using Xunit;
@@ -45,6 +46,23 @@ public class WorkbookTests
 
         Assert.Null(TitleblockSettings.TryLoad(text, "Other", out error));
         Assert.Equal("Sheet 'Other' not found.", error);
+    }
+
+    [Fact]
+    public void TitleblockSettingsReadTextNumbersWithAPointOrTheUsersDecimalComma()
+    {
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var text = Sheet("TB", new[] { "blockname", "insertionX", "insertionY", "revtag_drawing", "revtag_revtag", "height" }, "TB", "12,5", "810.5", "D", "R", "4,5");
+            var settings = TitleblockSettings.TryLoad(text, "TB", out _);
+            Assert.Equal(new[] { 12.5, 810.5, 4.5 }, new[] { settings!.InsertionX, settings.InsertionY, settings.RowHeight });
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -87,7 +87,7 @@ namespace telvaRel.Common
                 value = d;
                 return true;
             }
-            return double.TryParse(cell.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out value) ||
+            return double.TryParse(cell.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
                    double.TryParse(cell.ToString(), NumberStyles.Any, CultureInfo.CurrentCulture, out value);
         }
 
