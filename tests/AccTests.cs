@@ -14,7 +14,10 @@ public class AccTests
 
     static AccTests()
     {
-        foreach (var file in new[] { "Alpha/Harbour/Project Files/a.dwg", "Alpha/Quay/Project Files/b.dwg", "Beta/Depot/Project Files/c.dwg" })
+        // The stand-in pages folder contents two a page: Sections and deck.dwg come on the second.
+        foreach (var file in new[] { "Alpha/Harbour/Project Files/a.dwg", "Alpha/Quay/Project Files/b.dwg", "Beta/Depot/Project Files/c.dwg",
+                                     "Alpha/Tunnel - North/Project Files/Drawings/Elevations/a.dwg", "Alpha/Tunnel - North/Project Files/Drawings/Plans/b.dwg",
+                                     "Alpha/Tunnel - North/Project Files/Drawings/Sections/a.dwg", "Alpha/Tunnel - North/Project Files/Drawings/Sections/b.dwg" })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Tree, file)));
             File.WriteAllText(Path.Combine(Tree, file), "");

@@ -87,7 +87,7 @@ namespace telvaRel.Common
 
                 return Task.Run(() => ResolveAndFetchAsync(token, parts)).GetAwaiter().GetResult();
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 doc?.Editor.WriteMessage($"\nACC-fel: {ex.Message}");
                 return null;
@@ -184,7 +184,7 @@ namespace telvaRel.Common
         public static List<string> GetHubNames()
         {
             try { return Task.Run(() => GetHubNamesAsync()).GetAwaiter().GetResult(); }
-            catch { return new List<string>(); }
+            catch (System.Exception ex) { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nACC-fel: {ex.Message}"); return new List<string>(); }
         }
 
         private static async Task<List<string>> GetHubNamesAsync()
@@ -200,7 +200,7 @@ namespace telvaRel.Common
         public static List<string> GetProjectNames()
         {
             try { return Task.Run(() => GetProjectNamesAsync()).GetAwaiter().GetResult(); }
-            catch { return new List<string>(); }
+            catch (System.Exception ex) { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage($"\nACC-fel: {ex.Message}"); return new List<string>(); }
         }
 
         private static async Task<List<string>> GetProjectNamesAsync()
@@ -367,19 +367,27 @@ namespace telvaRel.Common
             var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataHubId)}" +
                       $"/folders/{Uri.EscapeDataString(parentFolderId)}/contents" +
                       $"?filter[type]=folders";
-            using var req = new HttpRequestMessage(HttpMethod.Get, url);
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var resp = await _http.SendAsync(req).ConfigureAwait(false);
-            resp.EnsureSuccessStatusCode();
-            var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(body);
-            var data = doc.RootElement.GetProperty("data");
-            foreach (var item in data.EnumerateArray())
-                if (item.TryGetProperty("id", out var idEl) &&
-                    item.TryGetProperty("attributes", out var attr) &&
-                    attr.TryGetProperty("displayName", out var nameEl) &&
-                    string.Equals(nameEl.GetString(), folderName, StringComparison.OrdinalIgnoreCase))
-                    return idEl.GetString();
+            while (url != null)
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Get, url);
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                var resp = await _http.SendAsync(req).ConfigureAwait(false);
+                resp.EnsureSuccessStatusCode();
+                var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using var doc = JsonDocument.Parse(body);
+                var data = doc.RootElement.GetProperty("data");
+                foreach (var item in data.EnumerateArray())
+                    if (item.TryGetProperty("id", out var idEl) &&
+                        item.TryGetProperty("attributes", out var attr) &&
+                        attr.TryGetProperty("displayName", out var nameEl) &&
+                        string.Equals(nameEl.GetString(), folderName, StringComparison.OrdinalIgnoreCase))
+                        return idEl.GetString();
+
+                url = doc.RootElement.TryGetProperty("links", out var links) &&
+                      links.TryGetProperty("next", out var next) &&
+                      next.TryGetProperty("href", out var href)
+                    ? href.GetString() : null;
+            }
             return null;
         }
 
@@ -393,19 +401,27 @@ namespace telvaRel.Common
             var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataHubId)}" +
                       $"/folders/{Uri.EscapeDataString(folderId)}/contents" +
                       $"?filter[type]=items";
-            using var req = new HttpRequestMessage(HttpMethod.Get, url);
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var resp = await _http.SendAsync(req).ConfigureAwait(false);
-            resp.EnsureSuccessStatusCode();
-            var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-            using var doc = JsonDocument.Parse(body);
-            var data = doc.RootElement.GetProperty("data");
-            foreach (var item in data.EnumerateArray())
-                if (item.TryGetProperty("id", out var idEl) &&
-                    item.TryGetProperty("attributes", out var attr) &&
-                    attr.TryGetProperty("displayName", out var nameEl) &&
-                    string.Equals(nameEl.GetString(), filename, StringComparison.OrdinalIgnoreCase))
-                    return idEl.GetString();
+            while (url != null)
+            {
+                using var req = new HttpRequestMessage(HttpMethod.Get, url);
+                req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                var resp = await _http.SendAsync(req).ConfigureAwait(false);
+                resp.EnsureSuccessStatusCode();
+                var body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
+                using var doc = JsonDocument.Parse(body);
+                var data = doc.RootElement.GetProperty("data");
+                foreach (var item in data.EnumerateArray())
+                    if (item.TryGetProperty("id", out var idEl) &&
+                        item.TryGetProperty("attributes", out var attr) &&
+                        attr.TryGetProperty("displayName", out var nameEl) &&
+                        string.Equals(nameEl.GetString(), filename, StringComparison.OrdinalIgnoreCase))
+                        return idEl.GetString();
+
+                url = doc.RootElement.TryGetProperty("links", out var links) &&
+                      links.TryGetProperty("next", out var next) &&
+                      next.TryGetProperty("href", out var href)
+                    ? href.GetString() : null;
+            }
             return null;
         }
 
@@ -639,7 +655,7 @@ namespace telvaRel.Common
         public static string GetRawHubsJson()
         {
             try { return Task.Run(() => GetRawHubsJsonAsync()).GetAwaiter().GetResult(); }
-            catch (Exception ex) { return "Fel: " + ex.Message; }
+            catch (System.Exception ex) { return "Fel: " + ex.Message; }
         }
 
         /// <summary>

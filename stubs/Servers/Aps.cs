@@ -4,10 +4,11 @@
  * state; POST /authentication/v2/token gives an access token, a refresh token and expires_in for a
  * code or a refresh token that it issued (each taken once).
  * Project and data APIs, over the folder tree given at start (hub/project/folders/files):
- *   GET /project/v1/hubs, /project/v1/hubs/{hub}/projects (two a page, with links.next),
+ *   GET /project/v1/hubs, /project/v1/hubs/{hub}/projects,
  *   /project/v1/hubs/{hub}/projects/{project}/topFolders,
  *   /data/v1/projects/{project}/folders/{folder}/contents?filter[type]=folders|items,
  *   /data/v1/projects/{project}/items/{item}.
+ * Projects and folder contents come two a page, with links.next to the following page.
  * Every answer is computed from the tree: an id is the hex of the path relative to the tree (hubs
  * and projects with the "b." prefix), a file's size and modification time are the file system's.
  * These need an access token that it issued, else 401.
@@ -19,7 +20,7 @@ namespace Servers
 {
     public sealed class Aps
     {
-        private const int ProjectsPerPage = 2;
+        private const int PerPage = 2;
 
         private readonly string _root;
         private readonly HashSet<string> _codes = new(), _refreshTokens = new(), _accessTokens = new();
@@ -46,6 +47,17 @@ namespace Servers
         private object[] List(string folder, string type, string prefix = "") =>
             (type == "items" ? Directory.GetFiles(folder) : Directory.GetDirectories(folder))
             .OrderBy(p => p, StringComparer.Ordinal).Select(p => Entry(p, type, prefix)).ToArray();
+
+        // The page that page[number] asks for (the first without it), with the filter kept in links.next.
+        private static void ReplyPage(HttpListenerContext context, object[] entries)
+        {
+            var query = context.Request.QueryString;
+            int.TryParse(query["page[number]"], out var page);
+            var filter = query["filter[type]"] is { } type ? $"filter[type]={type}&" : "";
+            var next = entries.Length > (page + 1) * PerPage
+                ? new { href = $"{context.Request.Url.GetLeftPart(UriPartial.Path)}?{filter}page[number]={page + 1}" } : null;
+            Program.Reply(context, new { data = entries.Skip(page * PerPage).Take(PerPage), links = new { next } });
+        }
 
         public void Handle(HttpListenerContext context)
         {
@@ -78,17 +90,11 @@ namespace Servers
             else if (path == "/project/v1/hubs")
                 Program.Reply(context, new { data = List(_root, "hubs", "b.") });
             else if (part.Length == 6 && part[5] == "projects")
-            {
-                var projects = List(PathOf(part[4]), "projects", "b.");
-                int.TryParse(query["page[number]"], out var page);
-                var next = projects.Length > (page + 1) * ProjectsPerPage
-                    ? new { href = $"{request.Url.GetLeftPart(UriPartial.Path)}?page[number]={page + 1}" } : null;
-                Program.Reply(context, new { data = projects.Skip(page * ProjectsPerPage).Take(ProjectsPerPage), links = new { next } });
-            }
+                ReplyPage(context, List(PathOf(part[4]), "projects", "b."));
             else if (part.Length == 8 && part[7] == "topFolders")
                 Program.Reply(context, new { data = List(PathOf(part[6]), "folders") });
             else if (part.Length == 8 && part[7] == "contents")
-                Program.Reply(context, new { data = List(PathOf(part[6]), query["filter[type]"] == "items" ? "items" : "folders") });
+                ReplyPage(context, List(PathOf(part[6]), query["filter[type]"] == "items" ? "items" : "folders"));
             else if (part.Length == 7 && part[5] == "items")
             {
                 var file = new FileInfo(PathOf(part[6]));
