@@ -35,9 +35,10 @@ namespace telvaRel.Common
 
                     foreach (Point3d p in points)
                     {
+                        DBPoint dbp = null;
                         try
                         {
-                            DBPoint dbp = new DBPoint(p);
+                            dbp = new DBPoint(p);
                             dbp.Layer = layerName;
 
                             ms.AppendEntity(dbp);
@@ -46,6 +47,8 @@ namespace telvaRel.Common
                         }
                         catch (System.Exception ex)
                         {
+                            // Disposed here only while it is outside the database; once appended, the transaction owns it.
+                            if (dbp != null && dbp.ObjectId.IsNull) dbp.Dispose();
                             ed?.WriteMessage(
                                 $"\nWarning: Failed to create point at " +
                                 $"({p.X:F3}, {p.Y:F3}, {p.Z:F3}): {ex.Message}");
