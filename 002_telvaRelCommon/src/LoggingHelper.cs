@@ -86,7 +86,7 @@ namespace telvaRel.Common
             {
                 lock (_lock)
                 {
-                    // A command tracked during the send has parked the sent counts and begun today's.
+                    // A command tracked during the send has parked the sent counts and begun a new log: drop the parked copy.
                     if (Load().Date == log.Date) Save(new DailyLog());
                     else TryDelete(Path.Combine(Path.GetDirectoryName(_logPath), "DailyCommandLog." + log.Date + ".pending.json"));
                 }
