@@ -29,26 +29,32 @@ public class UsageLogTests
     }
 
     [Fact]
-    public async Task ACommandTrackedWhileAPreviousDaysCountsAreSentIsKeptAndNotSentAgain()
+    public void ACommandTrackedWhileAPreviousDaysCountsAreSentIsKeptAndNotSentAgain()
     {
-        // In this process: AutoCAD takes a typed command while the load's flush waits for the server.
+        // AutoCAD takes a typed command while the load's flush waits for the server. The logger's
+        // settings and once-a-session flag are static, so it runs in an application domain of its own.
         var arrived = Path.GetTempFileName();
-        var (received, release) = (new ManualResetEventSlim(), new ManualResetEventSlim());
         var log = new CommandLog(arrived);
-        var run = new HostRun($"{{ \"CommandLog_ApiWebUrl\": \"{HostRun.Serve(c => { received.Set(); release.Wait(10000); log.Handle(c); })}\" }}");
+        Logger logger = null!;
+        var run = new HostRun($"{{ \"CommandLog_ApiWebUrl\": \"{HostRun.Serve(c => { logger.Track("CALCVALUE"); log.Handle(c); })}\" }}");
         WriteCounts(run, "DailyCommandLog.json", "2024-03-01", "CALCVALUE", 3);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", run.UserFolder);
-        var logger = new LoggingHelper();
+        var domain = AppDomain.CreateDomain("usage-log", null, AppDomain.CurrentDomain.SetupInformation);
+        logger = (Logger)domain.CreateInstanceAndUnwrap(typeof(Logger).Assembly.FullName, typeof(Logger).FullName);
 
-        var flush = logger.FlushIfNewDayAsync("user", "domain");
-        Assert.True(received.Wait(10000));
-        logger.Track("CALCVALUE");
-        release.Set();
-        await flush;
+        logger.Flush();
+        AppDomain.Unload(domain);
 
         Assert.Contains("\"date\":\"2024-03-01\",\"counts\":{\"CALCVALUE\":3}", Assert.Single(File.ReadAllLines(arrived)));
         Assert.False(File.Exists(Path.Combine(run.AppFolder, "DailyCommandLog.2024-03-01.pending.json")));
         Assert.Contains("\"CALCVALUE\": 1", Read(run, "DailyCommandLog.json"));
+    }
+
+    private sealed class Logger : MarshalByRefObject
+    {
+        private readonly LoggingHelper _logger = new LoggingHelper();
+        public void Track(string command) => _logger.Track(command);
+        public void Flush() => _logger.FlushIfNewDayAsync("user", "domain").Wait();
     }
 
     [Fact]
