@@ -187,15 +187,15 @@ namespace ixriZo
                         return FaceArea(face).ToString("F2", CultureInfo.InvariantCulture);
                     if (ent is SubDMesh mesh)
                         return MeshArea(mesh).ToString("F2", CultureInfo.InvariantCulture);
-                    if (ent is TinSurface terrain2)
-                        return ((ITerrainSurface)terrain2).GetTerrainProperties().SurfaceArea2D.ToString("F2", CultureInfo.InvariantCulture);
+                    if (ent is TinSurface terrain2d)
+                        return terrain2d.GetTerrainProperties().SurfaceArea2D.ToString("F2", CultureInfo.InvariantCulture);
                     if (ent is GridSurface)
                         throw new InvalidOperationException("[object:area] is not supported for Grid surfaces.");
                     return null;
 
                 case "area3d":
                     if (ent is TinSurface terrain3d)
-                        return ((ITerrainSurface)terrain3d).GetTerrainProperties().SurfaceArea3D.ToString("F2", CultureInfo.InvariantCulture);
+                        return terrain3d.GetTerrainProperties().SurfaceArea3D.ToString("F2", CultureInfo.InvariantCulture);
                     if (ent is GridSurface)
                         throw new InvalidOperationException("[object:area3d] is not supported for Grid surfaces.");
                     return null;

@@ -4,11 +4,6 @@ namespace Autodesk.Civil.DatabaseServices
 {
     public abstract class Surface : Autodesk.AutoCAD.DatabaseServices.Entity { }
 
-    public interface ITerrainSurface
-    {
-        TerrainSurfaceProperties GetTerrainProperties();
-    }
-
     public class TerrainSurfaceProperties
     {
         public TerrainSurfaceProperties(double surfaceArea2D, double surfaceArea3D)
@@ -22,7 +17,7 @@ namespace Autodesk.Civil.DatabaseServices
     }
 
     // Both surface kinds hold the two areas they are given.
-    public abstract class TerrainSurface : Surface, ITerrainSurface
+    public abstract class TerrainSurface : Surface
     {
         private readonly TerrainSurfaceProperties _properties;
 
