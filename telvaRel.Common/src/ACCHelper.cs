@@ -363,8 +363,8 @@ namespace telvaRel.Common
         private static async Task<string?> FindSubFolderAsync(
             string token, string projectId, string parentFolderId, string folderName)
         {
-            var dataHubId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
-            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataHubId)}" +
+            var dataProjectId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
+            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataProjectId)}" +
                       $"/folders/{Uri.EscapeDataString(parentFolderId)}/contents" +
                       $"?filter[type]=folders";
             while (url != null)
@@ -397,8 +397,8 @@ namespace telvaRel.Common
         private static async Task<string?> FindItemInFolderAsync(
             string token, string projectId, string folderId, string filename)
         {
-            var dataHubId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
-            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataHubId)}" +
+            var dataProjectId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
+            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataProjectId)}" +
                       $"/folders/{Uri.EscapeDataString(folderId)}/contents" +
                       $"?filter[type]=items";
             while (url != null)
@@ -465,12 +465,12 @@ namespace telvaRel.Common
 
             // Bind on both loopback addresses if available, in case the OS resolves
             // "localhost" to IPv6 ([::1]) while the browser uses IPv4 (127.0.0.1).
-            var listeners = new List<System.Net.Sockets.TcpListener>();
-            foreach (var addr in new[] { System.Net.IPAddress.Loopback, System.Net.IPAddress.IPv6Loopback })
+            var listeners = new List<TcpListener>();
+            foreach (var addr in new[] { IPAddress.Loopback, IPAddress.IPv6Loopback })
             {
                 try
                 {
-                    var l = new System.Net.Sockets.TcpListener(addr, port);
+                    var l = new TcpListener(addr, port);
                     l.Start();
                     listeners.Add(l);
                 }
@@ -484,7 +484,7 @@ namespace telvaRel.Common
             try
             {
                 Process.Start(new ProcessStartInfo(authUrl) { UseShellExecute = true });
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument
+                Application.DocumentManager.MdiActiveDocument
                     ?.Editor.WriteMessage("\nACC: Browser opened – sign in with your Autodesk account...");
 
                 var pendingTasks = listeners.Select(l => l.AcceptTcpClientAsync(cts.Token).AsTask()).ToArray();
@@ -663,7 +663,7 @@ namespace telvaRel.Common
         /// in case, spaces or hyphens can still match a path component.
         /// </summary>
         internal static string Normalize(string s) =>
-            new string(System.Linq.Enumerable.Where(s, char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+            new string(s.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
         private static async Task<string> GetRawHubsJsonAsync()
         {
@@ -682,8 +682,8 @@ namespace telvaRel.Common
         private static async Task<AccFileMetadata?> FetchFileMetadataAsync(
             string token, string projectId, string itemId)
         {
-            var accHubId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
-            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(accHubId)}" +
+            var dataProjectId = projectId.StartsWith("b.") ? projectId : "b." + projectId;
+            var url = $"{DataApiBase}/projects/{Uri.EscapeDataString(dataProjectId)}" +
                       $"/items/{Uri.EscapeDataString(itemId)}";
 
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
