@@ -32,7 +32,7 @@ namespace nortaRex
         private Button btnCancel;
         private Label lblScriptFile;
         private Label lblDwgFiles;
-        private CheckBox chkCloseAfterScript;
+        private CheckBox chkSaveAfterScript;
         private Button btnSaveSelection;
         private Button btnLoadSelection;
         private PictureBox picIcon;
@@ -167,7 +167,7 @@ namespace nortaRex
             catch { }
 
             // Options section
-            chkCloseAfterScript = new CheckBox
+            chkSaveAfterScript = new CheckBox
             {
                 Text = "Save drawing after script execution",
                 Location = new Point(10, 315),
@@ -219,7 +219,7 @@ namespace nortaRex
                 lblScriptFile, txtScriptFile, btnBrowseScript,
                 lblDwgFiles, lstDwgFiles, btnAddDwg, btnRemoveDwg, btnClearDwg,
                 picIcon,
-                chkCloseAfterScript,
+                chkSaveAfterScript,
                 btnSaveSelection, btnLoadSelection,
                 btnOK, btnCancel
             });
@@ -234,7 +234,7 @@ namespace nortaRex
             btnRemoveDwg.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnClearDwg.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             picIcon.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            chkCloseAfterScript.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+            chkSaveAfterScript.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
             btnSaveSelection.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
             btnLoadSelection.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
             btnOK.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
@@ -264,7 +264,7 @@ namespace nortaRex
             int listBoxBottom = lstDwgFiles.Bottom;
             int spacing = 10; // Pixels between controls
             
-            chkCloseAfterScript.Top = listBoxBottom + spacing;
+            chkSaveAfterScript.Top = listBoxBottom + spacing;
             
             // Position save/load selection buttons to the left, under the checkbox
             btnSaveSelection.Top = listBoxBottom + spacing + 35;
@@ -380,7 +380,7 @@ namespace nortaRex
                             }
                             // bool.ToString writes True or False, which bool.Parse in the loader
                             // reads back.
-                            writer.WriteLine($"SAVE={chkCloseAfterScript.Checked}");
+                            writer.WriteLine($"SAVE={chkSaveAfterScript.Checked}");
                         }
                         MessageBox.Show("Selection saved successfully.", "Success", 
                                       MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -436,11 +436,11 @@ namespace nortaRex
                                     // bool.Parse accepts True or False in any letter case and
                                     // throws FormatException for anything else, which lands in the
                                     // catch below.
-                                    chkCloseAfterScript.Checked = bool.Parse(line.Substring(5));
+                                    chkSaveAfterScript.Checked = bool.Parse(line.Substring(5));
                                 }
                                 else if (line.StartsWith("CLOSE="))
                                 {
-                                    chkCloseAfterScript.Checked = bool.Parse(line.Substring(6));
+                                    chkSaveAfterScript.Checked = bool.Parse(line.Substring(6));
                                 }
                             }
                         }
@@ -508,7 +508,7 @@ namespace nortaRex
             // Copies the items into a new list, so later changes to the list box don't reach the
             // caller.
             SelectedDwgFiles = lstDwgFiles.Items.Cast<string>().ToList();
-            SaveAfterScript = chkCloseAfterScript.Checked;
+            SaveAfterScript = chkSaveAfterScript.Checked;
         }
 
         /// <summary>
